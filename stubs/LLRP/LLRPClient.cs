@@ -30,27 +30,22 @@ namespace Org.LLRP.LTK.LLRPV1
             _tcp = new TcpClient();
             try
             {
-                if (!_tcp.ConnectAsync(ip, Port).Wait(timeout))
+                if (_tcp.ConnectAsync(ip, Port).Wait(timeout))
                 {
-                    _tcp.Close();
-                    return false;
-                }
-                _stream = _tcp.GetStream();
-                _tcp.ReceiveTimeout = timeout;
-                byte[] body = LLRPFrame.Read(_stream, out int type, out _);
-                _tcp.ReceiveTimeout = 0;
-                if (type == LLRPFrame.READER_EVENT_NOTIFICATION)
-                {
+                    _stream = _tcp.GetStream();
+                    _tcp.ReceiveTimeout = timeout;
+                    byte[] body = LLRPFrame.Read(_stream, out int type, out _);
+                    _tcp.ReceiveTimeout = 0;
                     // body holds ReaderEventNotificationData; its events follow its 4-byte header.
-                    foreach (var p in Params(body, 4, LLRPFrame.U16(body, 2)))
-                        if (!p.tv && p.type == 256)
-                            status = (ENUM_ConnectionAttemptStatusType)LLRPFrame.U16(body, p.pos + 4);
+                    if (type == LLRPFrame.READER_EVENT_NOTIFICATION)
+                        foreach (var p in Params(body, 4, LLRPFrame.U16(body, 2)))
+                            if (!p.tv && p.type == 256)
+                                status = (ENUM_ConnectionAttemptStatusType)LLRPFrame.U16(body, p.pos + 4);
                 }
             }
             catch (Exception)
             {
-                _tcp.Close();
-                return false;
+                // Refused or cut: the status stays a failure.
             }
             if (status != ENUM_ConnectionAttemptStatusType.Success)
             {
