@@ -102,6 +102,9 @@ namespace ValriVo
                     }
                     f_log.Write(" ok : " + status.ToString() + "\r\n");
                     _reader.OnRoAccessReportReceived += new Org.LLRP.LTK.LLRPV1.delegateRoAccessReport(reader_OnRoAccessReportReceived);
+                    // ROSpecs stay on the reader between connections: a ROSpec 123 left by an
+                    // earlier run would make the add fail.
+                    Delete_RoSpec();
                     Add_RoSpec();
                     Enable_RoSpec();
 
@@ -206,8 +209,10 @@ namespace ValriVo
 
                 Org.LLRP.LTK.LLRPV1.PARAM_AISpec aiSpec = new Org.LLRP.LTK.LLRPV1.PARAM_AISpec();
                 aiSpec.AntennaIDs = new Org.LLRP.LTK.LLRPV1.DataType.UInt16Array();
-                // In LLRP, antenna ID 0 selects all antennas. _antennaID is not applied here.
-                aiSpec.AntennaIDs.Add(0);
+                // In LLRP, antenna ID 0 selects all antennas. An _antennaID that is not a number
+                // gives 0.
+                UInt16 antenna = 0; UInt16.TryParse(_antennaID, out antenna);
+                aiSpec.AntennaIDs.Add(antenna);
                 aiSpec.AISpecStopTrigger = new Org.LLRP.LTK.LLRPV1.PARAM_AISpecStopTrigger();
                 aiSpec.AISpecStopTrigger.AISpecStopTriggerType = Org.LLRP.LTK.LLRPV1.ENUM_AISpecStopTriggerType.Null;
                 aiSpec.InventoryParameterSpec = new Org.LLRP.LTK.LLRPV1.PARAM_InventoryParameterSpec[1];
@@ -218,6 +223,7 @@ namespace ValriVo
                 // Errors from the reader come back in _msg_err. 12000 is the response timeout in
                 // ms.
                 _reader.ADD_ROSPEC(msg, out _msg_err, 12000);
+                if (_msg_err != null) { throw new Exception("ADD_ROSPEC refuse par le lecteur"); }
             }
 
             private void Delete_RoSpec()

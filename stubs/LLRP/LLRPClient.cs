@@ -19,8 +19,8 @@ namespace Org.LLRP.LTK.LLRPV1
         private TcpClient _tcp;
         private NetworkStream _stream;
         private uint _messageID;
-        // Type of each response received, by the message ID it answers; locked while used.
-        private readonly Dictionary<uint, int> _responses = new Dictionary<uint, int>();
+        // Body of each response received, by the message ID it answers; locked while used.
+        private readonly Dictionary<uint, byte[]> _responses = new Dictionary<uint, byte[]>();
 
         public event delegateRoAccessReport OnRoAccessReportReceived;
 
@@ -85,7 +85,7 @@ namespace Org.LLRP.LTK.LLRPV1
         /// <summary>Sends a request and waits up to time_out ms for the message that answers it.</summary>
         private void Transact(int type, byte[] body, out MSG_ERROR_MESSAGE msg_err, int time_out)
         {
-            int answer = -1;
+            byte[] answer = null;
             lock (_responses)
             {
                 uint id = ++_messageID;
@@ -94,7 +94,8 @@ namespace Org.LLRP.LTK.LLRPV1
                     if (!Monitor.Wait(_responses, time_out))
                         break;
             }
-            msg_err = answer == LLRPFrame.ERROR_MESSAGE ? new MSG_ERROR_MESSAGE() : null;
+            // Responses and ERROR_MESSAGE begin with LLRPStatus: a StatusCode other than 0 is an error.
+            msg_err = answer != null && LLRPFrame.U16(answer, 4) != 0 ? new MSG_ERROR_MESSAGE() : null;
         }
 
         private void Receive()
@@ -111,7 +112,7 @@ namespace Org.LLRP.LTK.LLRPV1
                     }
                     lock (_responses)
                     {
-                        _responses[id] = type;
+                        _responses[id] = body;
                         Monitor.PulseAll(_responses);
                     }
                 }

@@ -38,7 +38,7 @@ namespace Org.LLRP.LTK.LLRPV1
 
     public class MSG_RO_ACCESS_REPORT { public PARAM_TagReportData[] TagReportData; }
 
-    /// <summary>Set by the client when the reader answers a request with ERROR_MESSAGE.</summary>
+    /// <summary>Set by the client when the reader answers a request with a StatusCode other than 0.</summary>
     public class MSG_ERROR_MESSAGE { }
 
     public class PARAM_ROSpec
