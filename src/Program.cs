@@ -47,7 +47,7 @@ namespace ValriVo
             {
                 // All the work (connect, inventory, write file) runs inside the constructor. The
                 // instance is not used afterwards.
-                LLRPClientWedge lf = new LLRPClientWedge(_ipLecteur, _tpsLect, _nomFichierOut, _antennaID);
+                new LLRPClientWedge(_ipLecteur, _tpsLect, _nomFichierOut, _antennaID);
             }
             catch (Exception e)
             {
@@ -159,7 +159,6 @@ namespace ValriVo
 
             private void reader_OnRoAccessReportReceived(Org.LLRP.LTK.LLRPV1.MSG_RO_ACCESS_REPORT msg)
             {
-                Org.LLRP.LTK.LLRPV1.delegateRoAccessReport del = new Org.LLRP.LTK.LLRPV1.delegateRoAccessReport(this.UpdateROReport);
                 this.UpdateROReport(msg);
             }
 
