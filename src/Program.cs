@@ -216,7 +216,7 @@ namespace ValriVo
                 aiSpec.AISpecStopTrigger.AISpecStopTriggerType = Org.LLRP.LTK.LLRPV1.ENUM_AISpecStopTriggerType.Null;
                 aiSpec.InventoryParameterSpec = new Org.LLRP.LTK.LLRPV1.PARAM_InventoryParameterSpec[1];
                 aiSpec.InventoryParameterSpec[0] = new Org.LLRP.LTK.LLRPV1.PARAM_InventoryParameterSpec();
-                aiSpec.InventoryParameterSpec[0].InventoryParameterSpecID = (UInt16)1234;
+                aiSpec.InventoryParameterSpec[0].InventoryParameterSpecID = 1234;
                 aiSpec.InventoryParameterSpec[0].ProtocolID = Org.LLRP.LTK.LLRPV1.ENUM_AirProtocols.EPCGlobalClass1Gen2;
                 ((Org.LLRP.LTK.LLRPV1.DataType.ParamArrayList)msg.ROSpec.SpecParameter).Add(aiSpec);
                 // Errors from the reader come back in _msg_err. 12000 is the response timeout in
